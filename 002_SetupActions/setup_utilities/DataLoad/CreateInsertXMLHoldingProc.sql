@@ -1,0 +1,7 @@
+CREATE PROCEDURE [dbo].[InsertHoldingFromXML] @sXML ntext
+AS
+DECLARE @hDoc int
+EXEC sp_xml_preparedocument @hDoc OUTPUT, @sXML
+INSERT INTO [dbo].[HOLDING] ([HOLDINGID], [ACCOUNT_ACCOUNTID], [QUOTE_SYMBOL], [QUANTITY], [PURCHASEPRICE], [PURCHASEDATE])
+SELECT * FROM OPENXML(@hDoc, '/HOLDINGS/HOLDING', 1) WITH [dbo].[HOLDING]
+EXEC sp_xml_removedocument @hDoc
