@@ -33,7 +33,7 @@ namespace Trade.ConfigServiceConsoleHost
                 {
                     //This request uses (Settings object)
                     ChannelFactory<IConfigService> factory =
-                                 new ChannelFactory<IConfigService>();
+                                 new ChannelFactory<IConfigService>(new BasicHttpBinding());
                     // The binding is set in code, so these tests do not rely on any endpoint entry
                     // in the application configuration file.
                     factory.Endpoint.Binding = new BasicHttpBinding();
@@ -75,7 +75,7 @@ namespace Trade.ConfigServiceConsoleHost
                 {
                     //This request uses (Settings object)
                     ChannelFactory<IConfigService> factory =
-                                 new ChannelFactory<IConfigService>();
+                                 new ChannelFactory<IConfigService>(new BasicHttpBinding());
                     factory.Endpoint.Binding = new BasicHttpBinding();
                     IConfigService client = factory.CreateChannel(new EndpointAddress(this.GetUri()));
                     // DOTNET_CLIENT should be in the database
