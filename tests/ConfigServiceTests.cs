@@ -3,7 +3,6 @@ using System.IO;
 using System.ServiceModel;
 using Trade.ConfigServiceContract;
 using Trade.ConfigServiceDataContract;
-using Trade.ConfigServiceImplementation;
 using Xunit;
 
 namespace Trade.Tests
@@ -14,7 +13,7 @@ namespace Trade.Tests
         public void TheHostsSelfTestsReadTheConfigurationRows()
         {
             StandIn.StartConfigHost();
-            object client = StandIn.Nested(typeof(ConfigService), "ConfigTestClient");
+            object client = StandIn.Nested("ConfigTestClient");
             TextWriter console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);

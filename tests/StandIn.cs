@@ -1,7 +1,5 @@
 using System;
 using System.Configuration;
-using System.Linq;
-using System.Reflection;
 using System.Transactions;
 using System.Data.SqlClient;
 using SetupActions;
@@ -36,16 +34,17 @@ namespace Trade.Tests
         }
 
         /// <summary>
-        /// Starts the configuration service host once, through its own ConfigHost.startUp.
+        /// Rebuilds the database and starts the configuration service host once, through its own
+        /// ConfigHost.startUp.
         /// </summary>
         public static void StartConfigHost()
         {
             lock (typeof(StandIn))
             {
+                Install();
                 if (_configHost != null)
                     return;
-                Install();
-                _configHost = Nested(typeof(ConfigService), "ConfigHost");
+                _configHost = Nested("ConfigHost");
                 _configHost.GetType().GetMethod("startUp").Invoke(_configHost, null);
                 ClearAmbientTransaction();
             }
@@ -61,12 +60,11 @@ namespace Trade.Tests
         }
 
         /// <summary>
-        /// Creates an instance of a private class nested in the program class of type's assembly.
+        /// Creates an instance of a private class nested in the configuration service host's program.
         /// </summary>
-        public static object Nested(Type type, string name)
+        public static object Nested(string name)
         {
-            Type program = type.Assembly.GetTypes().Single(t => t.Name.EndsWith("ConsoleHost") && !t.IsNested);
-            return Activator.CreateInstance(program.GetNestedType(name, BindingFlags.NonPublic | BindingFlags.Public), true);
+            return Activator.CreateInstance(typeof(ConfigService).Assembly.GetType("Trade.ConfigServiceConsoleHost.ConfigService_ConsoleHost+" + name, true), true);
         }
 
         public static object Scalar(string sql, string name, object value)
