@@ -110,7 +110,7 @@ namespace SqlServerStandIn
                     {
                         case 0x12: WritePreLoginResponse(w); break;
                         case 0x10: Login(message, w); break;
-                        case 0x01: Execute(Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)), new List<KeyValuePair<string, object>>(), w); break;
+                        case 0x01: Execute(Batch(message), new List<KeyValuePair<string, object>>(), w); break;
                         case 0x03: Rpc(message, w); break;
                         case 0x06: Done(w, 0x20, 0); break;
                         default: Done(w, 0, 0); break;
@@ -174,6 +174,12 @@ namespace SqlServerStandIn
         private static int Headers(byte[] message)
         {
             return BitConverter.ToInt32(message, 0);
+        }
+
+        private static string Batch(byte[] message)
+        {
+            int start = Headers(message);
+            return Encoding.Unicode.GetString(message, start, message.Length - start);
         }
 
         private static void WritePreLoginResponse(BinaryWriter w)
