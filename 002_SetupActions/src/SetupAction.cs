@@ -381,14 +381,14 @@ namespace SetupActions
                 conn.Open();
 
                 //  Create DBCONFIG
-                string CREATE_DBCOFNIG_TABLE = ReadTextFile(Path.Combine(_installPath, TRADEDB_CREATE_DBCONFIG));
-                SqlCommand cmd = new SqlCommand(CREATE_DBCOFNIG_TABLE, conn);
+                string CREATE_DBCONFIG_TABLE = ReadTextFile(Path.Combine(_installPath, TRADEDB_CREATE_DBCONFIG));
+                SqlCommand cmd = new SqlCommand(CREATE_DBCONFIG_TABLE, conn);
                 cmd.ExecuteNonQuery();
                 Console.Write(".");
 
                 // Insert  value DBCONFIG with specific Schema Version
-                string INSERT_DBCOFNIG_TABLE = ReadTextFile(Path.Combine(_installPath, this.TRADEDB_INSERT_DBCONFIG));
-                cmd = new SqlCommand(INSERT_DBCOFNIG_TABLE, conn);
+                string INSERT_DBCONFIG_TABLE = ReadTextFile(Path.Combine(_installPath, this.TRADEDB_INSERT_DBCONFIG));
+                cmd = new SqlCommand(INSERT_DBCONFIG_TABLE, conn);
                 cmd.ExecuteNonQuery();
                 Console.Write(".");
             }
