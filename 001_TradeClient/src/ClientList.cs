@@ -66,20 +66,8 @@ namespace Trade.Client
             /// </summary>
             public static object CreateGeneric(Type generic, Type innerType, params object[] args)
             {
-                object ret=null;
-                Type specificType=null;
-                try
-                {
-                     specificType = generic.MakeGenericType(new System.Type[] 
-                                { innerType});
-                  ret = Activator.CreateInstance(specificType, args);
-                }
-                catch
-                {
-                    throw;
-                }
-
-                return ret;
+                Type specificType = generic.MakeGenericType(innerType);
+                return Activator.CreateInstance(specificType, args);
             }
 
             /// <summary>
@@ -89,15 +77,14 @@ namespace Trade.Client
             /// </summary>
             public static object createChannelFactory(Type theType, String clientConfiguration,string userName, string password)
             {
-                object newCh;
-                newCh = CreateGeneric
+                ChannelFactory newCh = (ChannelFactory)CreateGeneric
                 (
                     typeof(ChannelFactory<>)
                     , theType
                     , new object[] { clientConfiguration }
                 );
-                ((ChannelFactory)newCh).Credentials.UserName.UserName = userName;
-                ((ChannelFactory)newCh).Credentials.UserName.Password = password;
+                newCh.Credentials.UserName.UserName = userName;
+                newCh.Credentials.UserName.Password = password;
                 return newCh;
 
             }
@@ -125,24 +112,14 @@ namespace Trade.Client
             {
 
                 if (channelFactory == null) return null;
-                IChannel ch = null;
-                try
-                {
-                    ch = (IChannel)channelFactory.GetType().InvokeMember(
-                                                       "CreateChannel",
-                                                       System.Reflection.BindingFlags.Public
-                                                       | System.Reflection.BindingFlags.InvokeMethod
-                                                       | System.Reflection.BindingFlags.Instance,
-                                                       null,
-                                                       channelFactory,
-                                                       null);
-                }
-                catch
-                {
-                    throw;
-                }
-
-                return ch;
+                return (IChannel)channelFactory.GetType().InvokeMember(
+                                                   "CreateChannel",
+                                                   System.Reflection.BindingFlags.Public
+                                                   | System.Reflection.BindingFlags.InvokeMethod
+                                                   | System.Reflection.BindingFlags.Instance,
+                                                   null,
+                                                   channelFactory,
+                                                   null);
 
             }
             public IChannel Channel
