@@ -20,24 +20,18 @@ namespace Trade.ConfigServiceConsoleHost
             /// </summary>
             private Uri GetUri()
             {
-                string host_name = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry localhost = System.Net.Dns.GetHostEntry(host_name);
-                string hostName = localhost.HostName;
-                Uri endpointAddress = new Uri("http://" + hostName + ":7000/tradeconfigservice");
-
-                return endpointAddress;
+                string hostName = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName;
+                return new Uri("http://" + hostName + ":7000/tradeconfigservice");
             }
             public void RunClientTest()
             {
                 try
                 {
                     //This request uses (Settings object)
-                    ChannelFactory<IConfigService> factory =
-                                 new ChannelFactory<IConfigService>(new BasicHttpBinding());
                     // The binding is set in code, so these tests do not rely on any endpoint entry
                     // in the application configuration file.
-                    factory.Endpoint.Binding = new BasicHttpBinding();
-                   
+                    ChannelFactory<IConfigService> factory =
+                                 new ChannelFactory<IConfigService>(new BasicHttpBinding());
                     IConfigService client = factory.CreateChannel(new EndpointAddress(this.GetUri()));
                     // DOTNET_CLIENT should be in the database
                     ClientConfigRequest request = new ClientConfigRequest();
@@ -76,7 +70,6 @@ namespace Trade.ConfigServiceConsoleHost
                     //This request uses (Settings object)
                     ChannelFactory<IConfigService> factory =
                                  new ChannelFactory<IConfigService>(new BasicHttpBinding());
-                    factory.Endpoint.Binding = new BasicHttpBinding();
                     IConfigService client = factory.CreateChannel(new EndpointAddress(this.GetUri()));
                     // DOTNET_CLIENT should be in the database
                     ClientConfigRequest request = new ClientConfigRequest();

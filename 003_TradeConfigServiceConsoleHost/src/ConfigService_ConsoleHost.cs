@@ -85,10 +85,7 @@ namespace Trade.ConfigServiceConsoleHost
             public void startUp()
             {
                 // Setting dynamic values for URLs...for test env only
-                string host_name = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry localhost =
-                System.Net.Dns.GetHostEntry(host_name);
-                string hostName = localhost.HostName;
+                string hostName = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName;
 
                 ConfigServiceConfigurationSettings.Settings s = new ConfigServiceConfigurationSettings.Settings();
                 // The client tests build this same address in GetUri; a change to the port or path
