@@ -83,10 +83,10 @@ namespace Trade.ActiveStsConsole
                 config.SecurityTokenHandlers.AddOrReplace(new CustomUsernameTokenHandler());
                 // inject our custom STS class
                 config.SecurityTokenService = typeof(CustomSecurityTokenService);
-                SecurityTokenHandlerCollection sthc = config.SecurityTokenHandlerCollectionManager[SecurityTokenHandlerCollectionManager.Usage.ActAs];
+                SecurityTokenHandlerCollection actAsTokenHandlers = config.SecurityTokenHandlerCollectionManager[SecurityTokenHandlerCollectionManager.Usage.ActAs];
                 // ActAs tokens are accepted whatever audience they name.
-                sthc.Configuration.AudienceRestriction.AudienceMode = System.IdentityModel.Selectors.AudienceUriMode.Never;
-                sthc.Configuration.IssuerNameRegistry = new SimpleIssuerNameRegistry();
+                actAsTokenHandlers.Configuration.AudienceRestriction.AudienceMode = AudienceUriMode.Never;
+                actAsTokenHandlers.Configuration.IssuerNameRegistry = new SimpleIssuerNameRegistry();
                 string hostName = Dns.GetHostName();
                 // Resolving the entry yields the fully qualified name, e.g. "box" becomes
                 // "box.corp.local", which clients must use in the endpoint address.
