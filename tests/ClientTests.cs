@@ -1,5 +1,7 @@
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading;
+using System.Threading.Tasks;
 using Trade.ConfigServiceContract;
 using Trade.ConfigServiceDataContract;
 using Xunit;
@@ -26,6 +28,28 @@ namespace Trade.Tests
             Assert.Same(first.connection, second.connection);
             Assert.Same(first.Channel, second.Channel);
             Assert.Equal("DOTNET_BS", Ask(second.Channel).BSName);
+        }
+
+        [Fact]
+        public void ClientsBuiltAtOnceShareOneClientList()
+        {
+            for (int round = 0; round < 50; round++)
+            {
+                Client.ClearCache();
+                var start = new Barrier(4);
+                Task<Client>[] builds = new Task<Client>[4];
+                for (int i = 0; i < builds.Length; i++)
+                {
+                    builds[i] = Task.Factory.StartNew(() =>
+                    {
+                        start.SignalAndWait();
+                        return new Client(typeof(IConfigService), "ConfigService");
+                    }, TaskCreationOptions.LongRunning);
+                }
+
+                foreach (Task<Client> build in builds)
+                    Assert.Same(builds[0].Result.connection, build.Result.connection);
+            }
         }
 
         [Fact]

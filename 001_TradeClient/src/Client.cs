@@ -12,28 +12,33 @@ namespace Trade.Client
         private String _clientConfig;
         private Type _type;
         static Dictionary<String, ClientList> connectionDictionary;
+        // Guards connectionDictionary, which Clients built on other threads and ClearCache share.
+        static readonly object connectionDictionaryLock = new object();
         public Client(Type clientContractType, String clientConfig)
         {
             _type = clientContractType;
             _clientConfig = clientConfig;
-            // The dictionary is static and shared by every Client. The first Client built for a
-            // contract type decides the config and credentials used for all later ones.
-            if (connectionDictionary == null)
+            lock (connectionDictionaryLock)
             {
-                connectionDictionary = new Dictionary<string, ClientList>();
-            }
+                // The dictionary is static and shared by every Client. The first Client built for a
+                // contract type decides the config and credentials used for all later ones.
+                if (connectionDictionary == null)
+                {
+                    connectionDictionary = new Dictionary<string, ClientList>();
+                }
 
-            try
-            {
-                // A missing key throws, and the catch then creates the entry. Other constructor
-                // arguments are ignored when the key already exists.
-                connection = connectionDictionary[_type.FullName];
+                try
+                {
+                    // A missing key throws, and the catch then creates the entry. Other constructor
+                    // arguments are ignored when the key already exists.
+                    connection = connectionDictionary[_type.FullName];
                
-            }
-            catch
-            {
-                connection = new ClientList(clientContractType, clientConfig);
-                connectionDictionary.Add(_type.FullName, connection);
+                }
+                catch
+                {
+                    connection = new ClientList(clientContractType, clientConfig);
+                    connectionDictionary.Add(_type.FullName, connection);
+                }
             }
         }
 
@@ -41,19 +46,22 @@ namespace Trade.Client
         {
             _type = clientContractType;
             _clientConfig = clientConfig;
-            if (connectionDictionary == null)
+            lock (connectionDictionaryLock)
             {
-                connectionDictionary = new Dictionary<string, ClientList>();
-            }
+                if (connectionDictionary == null)
+                {
+                    connectionDictionary = new Dictionary<string, ClientList>();
+                }
 
-            try
-            {
-                connection = connectionDictionary[_type.FullName];
-            }
-            catch
-            {
-                connection = new ClientList(clientContractType, clientConfig, userName, password);
-                connectionDictionary.Add(_type.FullName, connection);
+                try
+                {
+                    connection = connectionDictionary[_type.FullName];
+                }
+                catch
+                {
+                    connection = new ClientList(clientContractType, clientConfig, userName, password);
+                    connectionDictionary.Add(_type.FullName, connection);
+                }
             }
         }
 
@@ -76,7 +84,10 @@ namespace Trade.Client
         {
             // Only later constructors are affected. Existing Client instances keep the ClientList
             // they already hold.
-            connectionDictionary = null;
+            lock (connectionDictionaryLock)
+            {
+                connectionDictionary = null;
+            }
         }
     }
 }
