@@ -103,7 +103,11 @@ namespace Trade.ActiveStsConsole
                 // Null when start threw before the host was created.
                 if (serviceHost != null)
                 {
-                    serviceHost.Close();
+                    // A host whose Open failed is Faulted, and Close would throw; Abort releases it.
+                    if (serviceHost.State == CommunicationState.Faulted)
+                        serviceHost.Abort();
+                    else
+                        serviceHost.Close();
                 }
             }
         }
