@@ -25,13 +25,13 @@ namespace Trade.ConfigServiceConsoleHost
             }
             public void RunClientTest()
             {
+                //This request uses (Settings object)
+                // The binding is set in code, so these tests do not rely on any endpoint entry
+                // in the application configuration file.
+                ChannelFactory<IConfigService> factory =
+                             new ChannelFactory<IConfigService>(new BasicHttpBinding());
                 try
                 {
-                    //This request uses (Settings object)
-                    // The binding is set in code, so these tests do not rely on any endpoint entry
-                    // in the application configuration file.
-                    ChannelFactory<IConfigService> factory =
-                                 new ChannelFactory<IConfigService>(new BasicHttpBinding());
                     IConfigService client = factory.CreateChannel(new EndpointAddress(this.GetUri()));
                     // DOTNET_CLIENT should be in the database
                     ClientConfigRequest request = new ClientConfigRequest();
@@ -56,6 +56,11 @@ namespace Trade.ConfigServiceConsoleHost
                     // RunBsTest run after it.
                     StockTraderUtility.Logger.WriteErrorMessage("Error running tests: " + e.ToString());
                 }
+                finally
+                {
+                    // Aborting the factory also aborts the channel it made.
+                    factory.Abort();
+                }
 
             }
 
@@ -65,11 +70,11 @@ namespace Trade.ConfigServiceConsoleHost
             /// </summary>
             public void RunBsTest()
             {
+                //This request uses (Settings object)
+                ChannelFactory<IConfigService> factory =
+                             new ChannelFactory<IConfigService>(new BasicHttpBinding());
                 try
                 {
-                    //This request uses (Settings object)
-                    ChannelFactory<IConfigService> factory =
-                                 new ChannelFactory<IConfigService>(new BasicHttpBinding());
                     IConfigService client = factory.CreateChannel(new EndpointAddress(this.GetUri()));
                     // DOTNET_CLIENT should be in the database
                     ClientConfigRequest request = new ClientConfigRequest();
@@ -100,6 +105,10 @@ namespace Trade.ConfigServiceConsoleHost
                 catch (Exception e)
                 {
                     StockTraderUtility.Logger.WriteErrorMessage("Error running tests: " + e.ToString());
+                }
+                finally
+                {
+                    factory.Abort();
                 }
 
             }
